@@ -18,7 +18,7 @@ internal static class Hardware
         // 同 LUID 子节点和 WARP 不是用户可选择的显卡。
         using var factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
         var result = new List<Device>();
-        var luids = new HashSet<Luid>();
+        var luids = new HashSet<Vortice.Luid>();
         for (uint index = 0; factory.EnumAdapters1(index, out var adapter).Success; index++)
             using (adapter)
             {

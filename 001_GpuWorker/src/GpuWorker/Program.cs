@@ -107,7 +107,7 @@ int Run(string[] args)
 static void UpscaleImage(InferenceSession session, string input, string output, int tile, bool reportTileProgress)
 {
     using var file = File.OpenRead(input);
-    var image = ImageResult.FromStream(file, ColorComponents.RedGreenBlue);
+    var image = ImageResult.FromStream(file, StbImageSharp.ColorComponents.RedGreenBlue);
     var width = checked(image.Width * 4);
     var height = checked(image.Height * 4);
     var upscaled = new byte[checked(width * height * 3)];
@@ -163,7 +163,7 @@ static void UpscaleImage(InferenceSession session, string input, string output, 
         }
     }
     using var destination = File.Create(output);
-    new ImageWriter().WritePng(upscaled, width, height, ColorComponents.RedGreenBlue, destination);
+    new ImageWriter().WritePng(upscaled, width, height, StbImageWriteSharp.ColorComponents.RedGreenBlue, destination);
 }
 
 return Run(args);

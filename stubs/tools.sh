@@ -1,0 +1,64 @@
+#!/usr/bin/env bash
+# Makes the tools/ folder that VideoTools' engine reads (see shared PROJECT.md, "The release layout"),
+# from Debian's ffmpeg and Tesseract packages, the built GpuWorker, ONNX Runtime's NuGet package and stand-ins.
+# Usage: stubs/tools.sh [TOOLS_FOLDER]   (default: tools/ at the repository root). Safe to run again.
+set -euo pipefail
+root=$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)
+tools=${1:-$root/tools}
+mkdir -p "$tools"
+tools=$(cd "$tools" && pwd)
+
+case $(uname -m) in
+  x86_64 | amd64) rid=linux-x64 ;;
+  aarch64 | arm64) rid=linux-arm64 ;;
+  *) echo "unsupported architecture: $(uname -m)" >&2; exit 1 ;;
+esac
+
+# Debian packages.
+packages=(ffmpeg tesseract-ocr tesseract-ocr-eng tesseract-ocr-chi-sim tesseract-ocr-chi-tra tesseract-ocr-jpn libtesseract-dev libleptonica-dev)
+if ! dpkg -s "${packages[@]}" >/dev/null 2>&1; then
+  sudo=; [[ $(id -u) == 0 ]] || sudo=sudo
+  $sudo apt-get update
+  DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y --no-install-recommends "${packages[@]}"
+fi
+
+# ffmpeg and ffprobe.
+mkdir -p "$tools/ffmpeg"
+ln -sfn "$(command -v ffmpeg)" "$tools/ffmpeg/ffmpeg.exe"
+ln -sfn "$(command -v ffprobe)" "$tools/ffmpeg/ffprobe.exe"
+
+# tessdata: the newest system folder that holds all four languages.
+tessdata=
+for dir in /usr/share/tesseract-ocr/*/tessdata /usr/share/tesseract-ocr/tessdata /usr/share/tessdata; do
+  [[ -f $dir/eng.traineddata && -f $dir/chi_sim.traineddata && -f $dir/chi_tra.traineddata && -f $dir/jpn.traineddata ]] && tessdata=$dir
+done
+[[ -n $tessdata ]] || { echo "no tessdata folder with eng, chi_sim, chi_tra and jpn" >&2; exit 1; }
+ln -sfn "$tessdata" "$tools/tessdata"
+
+# Vulkan upscaler: the stand-in script and blank model files.
+mkdir -p "$tools/realesrgan/models"
+ln -sfn "$root/stubs/realesrgan-ncnn-vulkan" "$tools/realesrgan/realesrgan-ncnn-vulkan.exe"
+touch "$tools/realesrgan/models/realesrgan-x4plus.param" "$tools/realesrgan/models/realesrgan-x4plus.bin"
+
+# GpuWorker (on Linux the apphost has no extension).
+dotnet publish "$root/001_GpuWorker/src/GpuWorker/GpuWorker.csproj" -c Release -o "$tools/ort/worker" --nologo -v quiet
+ln -sfn VideoTools.GpuWorker "$tools/ort/worker/VideoTools.GpuWorker.exe"
+
+# ONNX Runtime's native library for this architecture, from its NuGet package (restored by a throwaway project).
+scratch=$(mktemp -d)
+trap 'rm -rf "$scratch"' EXIT
+cat >"$scratch/ort.csproj" <<'XML'
+<Project Sdk="Microsoft.NET.Sdk">
+  <PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup>
+  <ItemGroup><PackageReference Include="Microsoft.ML.OnnxRuntime" Version="1.32.0" /></ItemGroup>
+</Project>
+XML
+dotnet restore "$scratch/ort.csproj" --nologo -v quiet
+cache=$(dotnet nuget locals global-packages --list | sed -n 's/^global-packages: *//p')
+mkdir -p "$tools/ort/cuda" "$tools/ort/model"
+cp -f "${cache%/}/microsoft.ml.onnxruntime/1.32.0/runtimes/$rid/native/libonnxruntime.so" "$tools/ort/cuda/onnxruntime.dll"
+touch "$tools/ort/model/realesrgan-x4plus.onnx"
+
+# The worker must start through its .exe link and find its dll and onnxruntime.
+"$tools/ort/worker/VideoTools.GpuWorker.exe" cuda "$tools/ort/cuda" "$tools/ort/model/realesrgan-x4plus.onnx" list >/dev/null
+echo "tools ready: $tools"
