@@ -15,17 +15,36 @@ case $(uname -m) in
 esac
 
 # Debian packages.
-packages=(ffmpeg tesseract-ocr tesseract-ocr-eng tesseract-ocr-chi-sim tesseract-ocr-chi-tra tesseract-ocr-jpn libtesseract-dev libleptonica-dev)
+packages=(ffmpeg fonts-dejavu-core tesseract-ocr tesseract-ocr-eng tesseract-ocr-chi-sim tesseract-ocr-chi-tra tesseract-ocr-jpn libtesseract-dev libleptonica-dev)
 if ! dpkg -s "${packages[@]}" >/dev/null 2>&1; then
   sudo=; [[ $(id -u) == 0 ]] || sudo=sudo
   $sudo apt-get update
   DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y --no-install-recommends "${packages[@]}"
 fi
 
-# ffmpeg and ffprobe.
+# ffmpeg and ffprobe. The engine's arguments (-/filter:v, scale's reset_sar) need FFmpeg 8 or newer, which Debian 12 lacks:
+# Debian testing's ffmpeg packages are unpacked into ffmpeg/root and run with their own loader and libraries; the system stays as it is.
 mkdir -p "$tools/ffmpeg"
-ln -sfn "$(command -v ffmpeg)" "$tools/ffmpeg/ffmpeg.exe"
-ln -sfn "$(command -v ffprobe)" "$tools/ffmpeg/ffprobe.exe"
+ffroot=$tools/ffmpeg/root
+if [[ ! -x $ffroot/usr/bin/ffmpeg ]]; then
+  apt=$(mktemp -d)
+  mkdir -p "$apt/lists/partial" "$apt/debs/partial" "$ffroot"
+  printf 'Types: deb\nURIs: http://deb.debian.org/debian\nSuites: forky\nComponents: main\nSigned-By: /usr/share/keyrings/debian-archive-keyring.gpg\n' >"$apt/forky.sources"
+  touch "$apt/status"
+  options=(-o Dir::Etc::sourcelist="$apt/forky.sources" -o Dir::Etc::sourceparts=/nonexistent -o Dir::State="$apt" -o Dir::State::Lists="$apt/lists"
+    -o Dir::State::status="$apt/status" -o Dir::Cache="$apt" -o Dir::Cache::archives="$apt/debs" -o APT::Install-Recommends=false -o Debug::NoLocking=1 -o APT::Sandbox::User=root)
+  apt-get "${options[@]}" update -qq
+  apt-get "${options[@]}" install --download-only -y -qq ffmpeg
+  for deb in "$apt"/debs/*.deb; do dpkg-deb -x "$deb" "$ffroot"; done
+  rm -rf "$apt"
+fi
+loader=$(ls "$ffroot"/usr/lib*/ld-linux*.so.* | head -n 1)
+libraries=$(find "$ffroot/usr/lib" -name '*.so*' -printf '%h\n' | sort -u | paste -sd:)
+for program in ffmpeg ffprobe; do
+  printf '#!/bin/sh\nexec "%s" --library-path "%s" "%s" "$@"\n' "$loader" "$libraries" "$ffroot/usr/bin/$program" >"$tools/ffmpeg/$program.exe.new"
+  chmod +x "$tools/ffmpeg/$program.exe.new"
+  mv -f "$tools/ffmpeg/$program.exe.new" "$tools/ffmpeg/$program.exe"
+done
 
 # tessdata: the newest system folder that holds all four languages.
 tessdata=

@@ -38,9 +38,9 @@ internal sealed partial class VideoProcessor(string appDirectory)
             try
             {
                 VideoSource source = await ProbeAsync(path, cancellationToken);
-                ProcessOptions fileOptions = options.j();
-                fileOptions.a = (string.IsNullOrEmpty(options.a) ? Path.GetDirectoryName(path) : options.a)!;
-                fileOptions.a(!separateAudio ? null : (options.e() ?? PickDefaultTrack(source.E())));
+                ProcessOptions fileOptions = options.Copy();
+                fileOptions.OutputFolder = (string.IsNullOrEmpty(options.OutputFolder) ? Path.GetDirectoryName(path) : options.OutputFolder)!;
+                fileOptions.AudioTrack = !separateAudio ? null : (options.AudioTrack ?? PickDefaultTrack(source.AudioTracks));
                 result = await ProcessFileAsync(source, fileOptions, separateAudio, fileProgress, cancellationToken);
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
@@ -62,42 +62,42 @@ internal sealed partial class VideoProcessor(string appDirectory)
     private async Task<ProcessingResult> ProcessFileAsync(VideoSource source, ProcessOptions options, bool separateAudio, IProgress<ProgressUpdate> progress, CancellationToken cancellationToken)
     {
         List<string> notes = [];
-        if (separateAudio && options.e() == null)
+        if (separateAudio && options.AudioTrack == null)
         {
             notes.Add("没有可分离的音轨");
         }
 
-        if (options.B() == InstallStage.Failed)
+        if (options.SubtitleMode == InstallStage.Failed)
         {
-            TrackInfo? track = PickDefaultTrack(source.e());
+            TrackInfo? track = PickDefaultTrack(source.SubtitleTracks);
             if (track != null)
             {
-                ProcessOptions trackOptions = options.j();
-                trackOptions.A(InstallStage.Pending);
-                trackOptions.A(track);
+                ProcessOptions trackOptions = options.Copy();
+                trackOptions.SubtitleMode = InstallStage.Pending;
+                trackOptions.SubtitleTrack = track;
                 options = trackOptions;
             }
             else
             {
                 progress.Report(new ProgressUpdate("正在自动查找字幕区域", null, null));
-                SubtitleRegion? region = await OcrFramesAsync(source, options.B, cancellationToken);
+                SubtitleRegion? region = await OcrFramesAsync(source, options.OcrLanguage, cancellationToken);
                 if (region != null)
                 {
-                    ProcessOptions regionOptions = options.j();
-                    regionOptions.A(InstallStage.Ready);
-                    regionOptions.A(region.a());
+                    ProcessOptions regionOptions = options.Copy();
+                    regionOptions.SubtitleMode = InstallStage.Ready;
+                    regionOptions.Region = region.Region;
                     options = regionOptions;
                 }
                 else
                 {
                     notes.Add("未识别到字幕");
-                    ProcessOptions noneOptions = options.j();
-                    noneOptions.A(InstallStage.None);
+                    ProcessOptions noneOptions = options.Copy();
+                    noneOptions.SubtitleMode = InstallStage.None;
                     options = noneOptions;
                 }
             }
 
-            if (options.B() != InstallStage.None)
+            if (options.SubtitleMode != InstallStage.None)
             {
                 try
                 {
@@ -107,8 +107,8 @@ internal sealed partial class VideoProcessor(string appDirectory)
                 catch (NoSubtitleException)
                 {
                     notes.Add("未识别到字幕");
-                    ProcessOptions fallbackOptions = options.j();
-                    fallbackOptions.A(InstallStage.None);
+                    ProcessOptions fallbackOptions = options.Copy();
+                    fallbackOptions.SubtitleMode = InstallStage.None;
                     options = fallbackOptions;
                 }
             }
@@ -116,7 +116,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
 
         cancellationToken.ThrowIfCancellationRequested();
         string summary = string.Join(" · ", notes);
-        if (options.B() == InstallStage.None && !options.D() && options.e() == null)
+        if (options.SubtitleMode == InstallStage.None && !options.Enhance && options.AudioTrack == null)
         {
             return new ProcessingResult(PlaybackMode.Custom, null, summary);
         }
@@ -127,7 +127,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
 
     private static TrackInfo? PickDefaultTrack(IReadOnlyList<TrackInfo> tracks)
     {
-        return tracks.FirstOrDefault(track => track.c()) ?? tracks.FirstOrDefault();
+        return tracks.FirstOrDefault(track => track.IsDefault) ?? tracks.FirstOrDefault();
     }
 
     public async Task<VideoSource> ProbeAsync(string path, CancellationToken cancellationToken)
@@ -143,7 +143,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
             "json",
             path
         ]), stream => new StreamReader(stream, Encoding.UTF8).ReadToEndAsync(cancellationToken), cancellationToken, null, null, null);
-        return VideoSource.A(path, json);
+        return VideoSource.Parse(path, json);
     }
 
     public Task<byte[]> ExtractFrameAsync(VideoSource source, double seconds, CancellationToken cancellationToken)
@@ -158,9 +158,9 @@ internal sealed partial class VideoProcessor(string appDirectory)
             "-ss",
             FormatSeconds(seconds),
             "-i",
-            source.a(),
+            source.Path,
             "-map",
-            $"0:{source.B()}",
+            $"0:{source.VideoStreamIndex}",
             "-frames:v",
             "1",
             "-vf",
@@ -180,23 +180,23 @@ internal sealed partial class VideoProcessor(string appDirectory)
 
     public async Task<SubtitleRegion?> OcrFramesAsync(VideoSource source, string language, CancellationToken cancellationToken)
     {
-        if (source.b() < 12 || source.C() < 12)
+        if (source.Width < 12 || source.Height < 12)
         {
             return null;
         }
 
-        double scale = Math.Min(1d, 960d / Math.Max(source.b(), source.C()));
-        int width = Math.Max(12, (int)Math.Round(source.b() * scale));
-        int height = Math.Max(12, (int)Math.Round(source.C() * scale));
-        int sampleCount = (int)Math.Clamp(Math.Ceiling(source.c()), 1d, 12d);
+        double scale = Math.Min(1d, 960d / Math.Max(source.Width, source.Height));
+        int width = Math.Max(12, (int)Math.Round(source.Width * scale));
+        int height = Math.Max(12, (int)Math.Round(source.Height * scale));
+        int sampleCount = (int)Math.Clamp(Math.Ceiling(source.Duration), 1d, 12d);
         List<FrameSample> samples = new(sampleCount);
 
         for (int index = 0; index < sampleCount; index++)
         {
-            double seconds = source.c() * (index + 0.5) / sampleCount;
-            if (source.c() > 0d)
+            double seconds = source.Duration * (index + 0.5) / sampleCount;
+            if (source.Duration > 0d)
             {
-                seconds = Math.Min(seconds, Math.Max(0d, source.c() - 0.05));
+                seconds = Math.Min(seconds, Math.Max(0d, source.Duration - 0.05));
             }
 
             byte[] pixels = new byte[width * height];
@@ -210,9 +210,9 @@ internal sealed partial class VideoProcessor(string appDirectory)
                 "-ss",
                 FormatSeconds(seconds),
                 "-i",
-                source.a(),
+                source.Path,
                 "-map",
-                $"0:{source.B()}",
+                $"0:{source.VideoStreamIndex}",
                 "-frames:v",
                 "1",
                 "-vf",
@@ -244,51 +244,51 @@ internal sealed partial class VideoProcessor(string appDirectory)
     {
         List<(string Title, Func<ProgressCallback, Task> Run)> steps = [];
         List<string> outputFiles = [];
-        string workFolder = Path.Combine(options.a, $".videotools-{Guid.NewGuid():N}");
+        string workFolder = Path.Combine(options.OutputFolder, $".videotools-{Guid.NewGuid():N}");
         string filterPath = Path.Combine(workFolder, "video-filter.txt");
-        bool removeSubtitles = options.B() != InstallStage.None && !options.f();
+        bool removeSubtitles = options.SubtitleMode != InstallStage.None && !options.OcrOnly;
         IReadOnlyList<SubtitleCue> cues = Array.Empty<SubtitleCue>();
 
-        TrackInfo? subtitleTrack = options.B() == InstallStage.Pending ? options.b() : null;
+        TrackInfo? subtitleTrack = options.SubtitleMode == InstallStage.Pending ? options.SubtitleTrack : null;
         if (subtitleTrack != null)
         {
-            string subtitleFile = subtitleTrack.D() ? "字幕.srt" : "字幕.mks";
+            string subtitleFile = subtitleTrack.IsText ? "字幕.srt" : "字幕.mks";
             outputFiles.Add(subtitleFile);
             steps.Add(("正在提取字幕轨", report => RunFfmpegAsync(new ReadOnlyArrayWrapper<string>([
                 "-i",
-                source.a(),
+                source.Path,
                 "-map",
-                $"0:{subtitleTrack.a()}",
+                $"0:{subtitleTrack.Index}",
                 "-c:s",
-                subtitleTrack.D() ? "srt" : "copy",
+                subtitleTrack.IsText ? "srt" : "copy",
                 "-f",
-                subtitleTrack.D() ? "srt" : "matroska",
+                subtitleTrack.IsText ? "srt" : "matroska",
                 Path.Combine(workFolder, subtitleFile)
-            ]), source.c(), value => report(value), cancellationToken)));
+            ]), source.Duration, value => report(value), cancellationToken)));
         }
-        else if (options.B() == InstallStage.Ready)
+        else if (options.SubtitleMode == InstallStage.Ready)
         {
             outputFiles.Add("字幕.srt");
             steps.Add(("正在识别画面字幕", async report =>
             {
-                cues = await RecognizeSubtitlesAsync(source, options.C().A(source), options.B, options.g(), value => report(value), cancellationToken);
+                cues = await RecognizeSubtitlesAsync(source, options.Region.ToPixels(source), options.OcrLanguage, options.OcrFramesPerSecond, value => report(value), cancellationToken);
                 if (cues.Count == 0)
                 {
                     throw new NoSubtitleException();
                 }
 
-                await File.WriteAllTextAsync(Path.Combine(workFolder, "字幕.srt"), SrtWriter.A(cues), new UTF8Encoding(true), cancellationToken);
+                await File.WriteAllTextAsync(Path.Combine(workFolder, "字幕.srt"), SrtWriter.Write(cues), new UTF8Encoding(true), cancellationToken);
             }));
         }
 
-        if (options.D() || removeSubtitles)
+        if (options.Enhance || removeSubtitles)
         {
-            bool useGpu = options.D() && options.h() == ResultKind.Started;
+            bool useGpu = options.Enhance && options.EnhanceMode == ResultKind.Started;
             string videoFile = removeSubtitles
-                ? (useGpu ? "去字幕_GPU超分.mkv" : options.D() ? "去字幕_增强画质.mkv" : "去字幕.mkv")
-                : (useGpu ? "GPU超分.mkv" : options.D() ? "增强画质.mkv" : "去字幕.mkv");
+                ? (useGpu ? "去字幕_GPU超分.mkv" : options.Enhance ? "去字幕_增强画质.mkv" : "去字幕.mkv")
+                : (useGpu ? "GPU超分.mkv" : options.Enhance ? "增强画质.mkv" : "去字幕.mkv");
             outputFiles.Add(videoFile);
-            string title = useGpu ? "正在使用 GPU 超分并导出视频" : options.D() ? "正在增强画质并导出视频" : "正在去除字幕并导出视频";
+            string title = useGpu ? "正在使用 GPU 超分并导出视频" : options.Enhance ? "正在增强画质并导出视频" : "正在去除字幕并导出视频";
             steps.Add((title, async report =>
             {
                 string outputPath = Path.Combine(workFolder, videoFile);
@@ -299,19 +299,19 @@ internal sealed partial class VideoProcessor(string appDirectory)
                 }
 
                 List<string> filters = BuildSubtitleRemovalFilters(source, options, removeSubtitles, cues);
-                if (options.D())
+                if (options.Enhance)
                 {
-                    if (options.H())
+                    if (options.Denoise)
                     {
                         filters.Add(DenoiseFilter);
                     }
 
-                    if (options.d() > 0)
+                    if (options.OutputSize > 0)
                     {
-                        filters.Add(BuildScaleFilter(options.d()));
+                        filters.Add(BuildScaleFilter(options.OutputSize));
                     }
 
-                    string amount = options.E() switch
+                    string amount = options.Sharpening switch
                     {
                         0 => "0.35",
                         2 => "0.95",
@@ -326,15 +326,15 @@ internal sealed partial class VideoProcessor(string appDirectory)
                     await File.WriteAllTextAsync(filterPath, string.Join(',', filters), cancellationToken);
                 }
 
-                await RunFfmpegAsync(BuildExportArguments(source, removeSubtitles, filters.Count == 0 ? null : filterPath, outputPath), source.c(), value => report(value), cancellationToken);
+                await RunFfmpegAsync(BuildExportArguments(source, removeSubtitles, filters.Count == 0 ? null : filterPath, outputPath), source.Duration, value => report(value), cancellationToken);
                 File.Delete(filterPath);
             }));
         }
 
-        TrackInfo? audioTrack = options.e();
+        TrackInfo? audioTrack = options.AudioTrack;
         if (audioTrack != null)
         {
-            (string extension, string codec, string[] extraArguments) = options.F() switch
+            (string extension, string codec, string[] extraArguments) = options.AudioFormat switch
             {
                 UpdateStage.Queued => ("wav", "pcm_s16le", Array.Empty<string>()),
                 UpdateStage.Working => ("m4a", "aac", new[] { "-b:a", "192k" }),
@@ -346,10 +346,10 @@ internal sealed partial class VideoProcessor(string appDirectory)
             outputFiles.Add(audioFile);
             steps.Add(("正在分离音频", report =>
             {
-                List<string> arguments = ["-i", source.a(), "-map", $"0:{audioTrack.a()}", "-c:a", codec];
+                List<string> arguments = ["-i", source.Path, "-map", $"0:{audioTrack.Index}", "-c:a", codec];
                 arguments.AddRange(extraArguments);
                 arguments.Add(Path.Combine(workFolder, audioFile));
-                return RunFfmpegAsync(new ReadOnlyListWrapper<string>(arguments), source.c(), value => report(value), cancellationToken);
+                return RunFfmpegAsync(new ReadOnlyListWrapper<string>(arguments), source.Duration, value => report(value), cancellationToken);
             }));
         }
 
@@ -367,12 +367,12 @@ internal sealed partial class VideoProcessor(string appDirectory)
                 (string title, Func<ProgressCallback, Task> run) = steps[index];
                 int stepIndex = index;
                 ProgressCallback stepProgress = (value, detail) => progress.Report(new ProgressUpdate(title, (stepIndex + value) * 100 / steps.Count, detail));
-                stepProgress(source.c() > 0d ? 0d : null);
+                stepProgress(source.Duration > 0d ? 0d : null);
                 await run(stepProgress);
             }
 
             cancellationToken.ThrowIfCancellationRequested();
-            string baseName = Path.GetFileNameWithoutExtension(source.a()).TrimEnd(' ', '.');
+            string baseName = Path.GetFileNameWithoutExtension(source.Path).TrimEnd(' ', '.');
             if (baseName.Length > 90)
             {
                 baseName = baseName.Substring(0, char.IsHighSurrogate(baseName[89]) ? 89 : 90);
@@ -382,7 +382,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 string suffix = attempt == 1 ? "" : $" ({attempt})";
-                string resultFolder = Path.Combine(options.a, baseName + "_处理结果" + suffix);
+                string resultFolder = Path.Combine(options.OutputFolder, baseName + "_处理结果" + suffix);
                 try
                 {
                     Directory.Move(workFolder, resultFolder);
@@ -422,7 +422,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
 
     private async Task UpscaleWithGpuAsync(VideoSource source, ProcessOptions options, bool removeSubtitles, IReadOnlyList<SubtitleCue> cues, string outputPath, ProgressCallback report, CancellationToken cancellationToken)
     {
-        if (source.G())
+        if (source.IsHdr)
         {
             throw new InvalidOperationException("GPU 超分目前支持 SDR 视频。处理 HDR 视频时请选择「普通增强」。");
         }
@@ -430,28 +430,28 @@ internal sealed partial class VideoProcessor(string appDirectory)
         string vulkanFolder = Path.Combine(appDirectory, "realesrgan");
         string vulkanExe = Path.Combine(vulkanFolder, "realesrgan-ncnn-vulkan.exe");
         string modelFolder = Path.Combine(vulkanFolder, "models");
-        if (options.J() == LicenseTier.Off && (!File.Exists(vulkanExe) || !File.Exists(Path.Combine(modelFolder, "realesrgan-x4plus.param"))
+        if (options.Backend == LicenseTier.Off && (!File.Exists(vulkanExe) || !File.Exists(Path.Combine(modelFolder, "realesrgan-x4plus.param"))
                                                   || !File.Exists(
                                                       Path.Combine(modelFolder, "realesrgan-x4plus.bin"))))
         {
             throw new InvalidOperationException("GPU 超分组件不完整。请保留发布目录中的 tools\\realesrgan 文件夹。");
         }
 
-        GpuDevice? device = options.I();
+        GpuDevice? device = options.Gpu;
         if (device == null)
         {
-            IReadOnlyList<GpuDevice> devices = await GetGpuDevicesAsync(options.J(), cancellationToken);
-            device = GpuDevice.A(devices);
-            if (device == null && options.J() != LicenseTier.Off)
+            IReadOnlyList<GpuDevice> devices = await GetGpuDevicesAsync(options.Backend, cancellationToken);
+            device = GpuDevice.PickDefault(devices);
+            if (device == null && options.Backend != LicenseTier.Off)
             {
-                throw new InvalidOperationException($"没有找到可用于 {options.J()} 的显卡。");
+                throw new InvalidOperationException($"没有找到可用于 {options.Backend.ToBackendName()} 的显卡。");
             }
         }
 
-        SegmentPlan plan = SegmentPlan.A(source, options.d(), device, options.i(), options.J());
-        int[] tileSizes = options.J() == LicenseTier.Off ? new[] { 192, 128, 64, 32 } : new[] { 128, 96, 64, 32 };
-        int tileIndex = Array.IndexOf(tileSizes, plan.B());
-        int threads = plan.a();
+        SegmentPlan plan = SegmentPlan.Create(source, options.OutputSize, device, options.Threads, options.Backend);
+        int[] tileSizes = options.Backend == LicenseTier.Off ? new[] { 192, 128, 64, 32 } : new[] { 128, 96, 64, 32 };
+        int tileIndex = Array.IndexOf(tileSizes, plan.TileSize);
+        int threads = plan.ThreadCount;
         string workFolder = Path.Combine(Path.GetTempPath(), $"VideoTools-gpu-{Guid.NewGuid():N}");
         string inputFolder = Path.Combine(workFolder, "input");
         string outputFolder = Path.Combine(workFolder, "output");
@@ -469,36 +469,36 @@ internal sealed partial class VideoProcessor(string appDirectory)
             Directory.CreateDirectory(inputFolder);
             Directory.CreateDirectory(outputFolder);
             List<string> decodeFilters = BuildSubtitleRemovalFilters(source, options, removeSubtitles, cues);
-            if (options.H())
+            if (options.Denoise)
             {
                 decodeFilters.Add(DenoiseFilter);
             }
-            decodeFilters.Add($"fps=fps={source.F()}:start_time=0");
+            decodeFilters.Add($"fps=fps={source.FrameRate}:start_time=0");
             decodeFilters.Add("scale=w=max(1\\,round(iw*sar)):h=ih");
             decodeFilters.Add("setsar=1");
             await File.WriteAllTextAsync(decodeFilterPath, string.Join(',', decodeFilters), cancellationToken);
-            List<string> decodeArguments = ["-hide_banner", "-v", "error", "-nostdin", "-protocol_whitelist", ProtocolWhitelist, "-i", source.a(), "-map"];
-            decodeArguments.Add($"0:{source.B()}");
+            List<string> decodeArguments = ["-hide_banner", "-v", "error", "-nostdin", "-protocol_whitelist", ProtocolWhitelist, "-i", source.Path, "-map"];
+            decodeArguments.Add($"0:{source.VideoStreamIndex}");
             decodeArguments.Add("-/filter:v"); decodeArguments.Add(decodeFilterPath);
             decodeArguments.Add("-c:v"); decodeArguments.Add("png");
             decodeArguments.Add("-pix_fmt"); decodeArguments.Add("rgb24");
             decodeArguments.Add("-threads:v"); decodeArguments.Add("2");
             decodeArguments.Add("-f"); decodeArguments.Add("image2pipe");
             decodeArguments.Add("pipe:1");
-            string upscaleFilter = options.d() > 0 ? $"{BuildScaleFilter(options.d(), UpscaleFactor)}," : "";
+            string upscaleFilter = options.OutputSize > 0 ? $"{BuildScaleFilter(options.OutputSize, UpscaleFactor)}," : "";
             encodeFilter = upscaleFilter + "pad=ceil(iw/2)*2:ceil(ih/2)*2,scale=out_color_matrix=bt709:out_range=tv,setsar=1";
-            string[] frameRate = source.F().Split('/');
+            string[] frameRate = source.FrameRate.Split('/');
             int numerator = int.Parse(frameRate[0], CultureInfo.InvariantCulture);
             int denominator = int.Parse(frameRate[1], CultureInfo.InvariantCulture);
             double framesPerSecond = (double)numerator / denominator;
-            framesPerSegment = Math.Max(1, (int)Math.Round(plan.A() * framesPerSecond));
-            totalFrames = source.c() * framesPerSecond;
+            framesPerSegment = Math.Max(1, (int)Math.Round(plan.SegmentSeconds * framesPerSecond));
+            totalFrames = source.Duration * framesPerSecond;
             segmentCount = (long)Math.Ceiling(Math.Round(totalFrames) / framesPerSegment);
             segments = [];
             framesDone = 0L;
             reportedFrames = 0d;
             ReportFrames(0d,
-                $"{device?.B() ?? "Vulkan 自动选卡"} · 每段约 {plan.A()} 秒 · {threads} 个处理线程");
+                $"{device?.Name ?? "Vulkan 自动选卡"} · 每段约 {plan.SegmentSeconds} 秒 · {threads} 个处理线程");
             await RunProcessAsync(FfmpegPath, decodeArguments, SplitSegmentsAsync, cancellationToken, null, null, null);
             if (segments.Count == 0)
             {
@@ -517,7 +517,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
             }
 
             await File.WriteAllTextAsync(concatPath, concat.ToString(), cancellationToken);
-            List<string> muxArguments = ["-f", "concat", "-safe", "1", "-i", concatPath, "-protocol_whitelist", ProtocolWhitelist, "-i", source.a(), "-map", "0:v:0", "-map", "1:a?", "-map_metadata", "1", "-map_chapters", "1", "-c:v", "copy", "-c:a",
+            List<string> muxArguments = ["-f", "concat", "-safe", "1", "-i", concatPath, "-protocol_whitelist", ProtocolWhitelist, "-i", source.Path, "-map", "0:v:0", "-map", "1:a?", "-map_metadata", "1", "-map_chapters", "1", "-c:v", "copy", "-c:a",
                 "copy"];
             AddSubtitleMapping(muxArguments, removeSubtitles, 1);
             muxArguments.Add(outputPath);
@@ -592,7 +592,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
                 long segmentEnd = framesDone + framesPerSegment;
                 List<string> encodeArguments = new(25)
                 {
-                    "-f", "image2pipe", "-framerate", source.F(), "-c:v", "png", "-i", "pipe:0", "-vf", encodeFilter,
+                    "-f", "image2pipe", "-framerate", source.FrameRate, "-c:v", "png", "-i", "pipe:0", "-vf", encodeFilter,
                     "-c:v", "libx264", "-preset", "fast", "-crf", "18", "-pix_fmt", "yuv420p", "-colorspace", "bt709",
                     "-color_range", "tv", "-write_tmcd", "0", Path.Combine(workFolder, segmentFile)
                 };
@@ -600,7 +600,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
                 {
                     while (batch.Count > 0)
                     {
-                        (tileIndex, threads) = await UpscaleBatchAsync(vulkanExe, modelFolder, workFolder, outputFolder, batch, tileSizes, tileIndex, threads, options.J(), device?.a(),
+                        (tileIndex, threads) = await UpscaleBatchAsync(vulkanExe, modelFolder, workFolder, outputFolder, batch, tileSizes, tileIndex, threads, options.Backend, device?.Id,
                             (done, detail) => ReportFrames(framesDone + done, label + " · " + detail), framesDone, cancellationToken);
                         foreach (string frame in batch)
                         {
@@ -773,14 +773,14 @@ internal sealed partial class VideoProcessor(string appDirectory)
     {
         string runtimeFolder = Path.Combine(appDirectory, "ort");
         string worker = Path.Combine(runtimeFolder, "worker", "VideoTools.GpuWorker.exe");
-        string providerFolder = Path.Combine(runtimeFolder, backend == LicenseTier.Basic ? "directml" : "cuda");
+        string providerFolder = Path.Combine(runtimeFolder, backend == LicenseTier.Pro ? "directml" : "cuda");
         string model = Path.Combine(runtimeFolder, "model", "realesrgan-x4plus.onnx");
         if (!File.Exists(worker) || !File.Exists(Path.Combine(providerFolder, "onnxruntime.dll")) || !File.Exists(model))
         {
-            throw new InvalidOperationException($"{backend} 超分组件不完整，请使用完整发行版。");
+            throw new InvalidOperationException($"{backend.ToBackendName()} 超分组件不完整，请使用完整发行版。");
         }
 
-        List<string> workerArguments = [backend == LicenseTier.Basic ? "directml" : "cuda", providerFolder, model];
+        List<string> workerArguments = [backend == LicenseTier.Pro ? "directml" : "cuda", providerFolder, model];
         workerArguments.AddRange(arguments);
         return RunProcessAsync(worker, new ReadOnlyListWrapper<string>(workerArguments), readOutput, cancellationToken, null, providerFolder, onErrorLine);
     }
@@ -792,17 +792,17 @@ internal sealed partial class VideoProcessor(string appDirectory)
             throw new ArgumentOutOfRangeException(nameof(fps));
         }
 
-        bool smallText = region.b() < source.C() * 0.2;
-        double scale = Math.Min(smallText ? 1d : 3d, Math.Min(1536d / region.B(), (smallText ? 120d : 200d) / region.b()));
-        int width = Math.Max(8, (int)Math.Round(region.B() * scale));
-        int height = Math.Max(8, (int)Math.Round(region.b() * scale));
+        bool smallText = region.Height < source.Height * 0.2;
+        double scale = Math.Min(smallText ? 1d : 3d, Math.Min(1536d / region.Width, (smallText ? 120d : 200d) / region.Height));
+        int width = Math.Max(8, (int)Math.Round(region.Width * scale));
+        int height = Math.Max(8, (int)Math.Round(region.Height * scale));
         byte[] frame = new byte[width * height];
         using TesseractEngine engine = new(Path.Combine(appDirectory, "tessdata"), language, EngineMode.LstmOnly);
         using Pix pix = Pix.Create(width, height, 8);
         PixData data = pix.GetData();
         int[] words = new int[data.WordsPerLine * height];
         SrtWriter writer = new(1d / fps);
-        string filter = $"fps=fps={fps}:start_time=0,crop=w={region.B()}:h={region.b()}:x={region.A()}:y={region.a()}:exact=1,scale={width}:{height}:flags=lanczos:out_range=full,format=gray";
+        string filter = $"fps=fps={fps}:start_time=0,crop=w={region.Width}:h={region.Height}:x={region.X}:y={region.Y}:exact=1,scale={width}:{height}:flags=lanczos:out_range=full,format=gray";
         await RunProcessAsync(FfmpegPath, new ReadOnlyArrayWrapper<string>([
             "-hide_banner",
             "-loglevel",
@@ -811,9 +811,9 @@ internal sealed partial class VideoProcessor(string appDirectory)
             "-protocol_whitelist",
             ProtocolWhitelist,
             "-i",
-            source.a(),
+            source.Path,
             "-map",
-            $"0:{source.B()}",
+            $"0:{source.VideoStreamIndex}",
             "-vf",
             filter,
             "-c:v",
@@ -826,7 +826,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
         ]), async stream =>
         {
             byte[] previous = new byte[width * height];
-            OcrResult current = OcrResult.B();
+            OcrResult current = OcrResult.Empty;
             int frameIndex = 0;
             Stopwatch reportTimer = Stopwatch.StartNew();
             while (await ReadFrameAsync(stream, frame, cancellationToken))
@@ -839,17 +839,17 @@ internal sealed partial class VideoProcessor(string appDirectory)
                 }
 
                 double seconds = (double)frameIndex++ / fps;
-                writer.A(seconds, current);
+                writer.Add(seconds, current);
                 if (reportTimer.ElapsedMilliseconds >= 250)
                 {
-                    progress(source.c() > 0d ? Math.Clamp(seconds / source.c(), 0d, 0.99) : null);
+                    progress(source.Duration > 0d ? Math.Clamp(seconds / source.Duration, 0d, 0.99) : null);
                     reportTimer.Restart();
                 }
             }
 
             return true;
         }, cancellationToken, null, null, null);
-        return writer.A(source.c());
+        return writer.Finish(source.Duration);
     }
 
     private static OcrResult RecognizeFrame(TesseractEngine engine, Pix pix, PixData data, int[] words, byte[] pixels, bool allowUpscale,
@@ -867,7 +867,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
 
         if (brightest - darkest < 24)
         {
-            return OcrResult.B();
+            return OcrResult.Empty;
         }
 
         bool darkBackground = total / pixels.Length < (darkest + brightest) / 2;
@@ -896,7 +896,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
             }
         }
 
-        return confidence >= 0.4 ? new OcrResult(CjkSpacing.Replace(text, ""), confidence) : OcrResult.B();
+        return confidence >= 0.4 ? new OcrResult(CjkSpacing.Replace(text, ""), confidence) : OcrResult.Empty;
 
         (string Text, float Confidence) Recognize(bool invert, float factor)
         {
@@ -1037,12 +1037,12 @@ internal sealed partial class VideoProcessor(string appDirectory)
             }
         }
 
-        IReadOnlyList<GpuDeviceCatalog.GpuDeviceInfo> known = adapters.Count > 0 ? GpuDeviceCatalog.A() : Array.Empty<GpuDeviceCatalog.GpuDeviceInfo>();
+        IReadOnlyList<GpuDeviceCatalog.GpuDeviceInfo> known = adapters.Count > 0 ? GpuDeviceCatalog.GetAdapters() : Array.Empty<GpuDeviceCatalog.GpuDeviceInfo>();
         return adapters.Select(adapter =>
         {
-            GpuDeviceCatalog.GpuDeviceInfo[] matches = known.Where(info => string.Equals(info.a(), adapter.Name, StringComparison.OrdinalIgnoreCase)).ToArray();
+            GpuDeviceCatalog.GpuDeviceInfo[] matches = known.Where(info => string.Equals(info.Name, adapter.Name, StringComparison.OrdinalIgnoreCase)).ToArray();
             GpuDeviceCatalog.GpuDeviceInfo? info = matches.Length == 1 ? matches[0] : null;
-            return new GpuDevice(adapter.Index, adapter.Name, info?.B() ?? 0ul, info?.b() ?? false, adapter.QueueCount);
+            return new GpuDevice(adapter.Index, adapter.Name, info?.DedicatedBytes ?? 0ul, info?.HasEnoughMemory ?? false, adapter.QueueCount);
         }).ToArray();
     }
 
@@ -1106,7 +1106,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
 
     private static List<string> BuildExportArguments(VideoSource source, bool dropSubtitles, string? filterScript, string outputPath)
     {
-        List<string> arguments = ["-i", source.a(), "-map", $"0:{source.B()}", "-map", "0:a?", "-c:a", "copy"];
+        List<string> arguments = ["-i", source.Path, "-map", $"0:{source.VideoStreamIndex}", "-map", "0:a?", "-c:a", "copy"];
         AddSubtitleMapping(arguments, dropSubtitles, 0);
         if (filterScript == null)
         {
@@ -1117,7 +1117,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
         }
         else
         {
-            string pixelFormat = source.G() ? "yuv420p10le" : "yuv420p";
+            string pixelFormat = source.IsHdr ? "yuv420p10le" : "yuv420p";
             arguments.AddRange(new ReadOnlyArrayWrapper<string>([
                 "-/filter:v",
                 filterScript,
@@ -1164,16 +1164,16 @@ internal sealed partial class VideoProcessor(string appDirectory)
     private static List<string> BuildSubtitleRemovalFilters(VideoSource source, ProcessOptions options, bool removeSubtitles, IReadOnlyList<SubtitleCue> cues)
     {
         List<string> filters = [];
-        if (removeSubtitles && options.B() == InstallStage.Ready)
+        if (removeSubtitles && options.SubtitleMode == InstallStage.Ready)
         {
-            RegionRect region = options.C().A(source);
-            if (options.G() == default)
+            RegionRect region = options.Region.ToPixels(source);
+            if (options.RepairWholeVideo == default)
             {
-                filters.Add($"sendcmd=c='{BuildSendCommands(cues, options.g())}'");
+                filters.Add($"sendcmd=c='{BuildSendCommands(cues, options.OcrFramesPerSecond)}'");
             }
 
-            int enable = options.G() != default ? 1 : 0;
-            filters.Add($"delogo@repair=x={region.A()}:y={region.a()}:w={region.B()}:h={region.b()}:enable={enable}");
+            int enable = options.RepairWholeVideo != default ? 1 : 0;
+            filters.Add($"delogo@repair=x={region.X}:y={region.Y}:w={region.Width}:h={region.Height}:enable={enable}");
         }
 
         return filters;
@@ -1183,18 +1183,18 @@ internal sealed partial class VideoProcessor(string appDirectory)
     {
         StringBuilder builder = new();
         double padding = 0.5 / fps;
-        double start = Math.Max(0d, cues[0].a() - padding);
-        double end = cues[0].B() + padding;
+        double start = Math.Max(0d, cues[0].Start - padding);
+        double end = cues[0].End + padding;
         foreach (SubtitleCue cue in cues.Skip(1))
         {
-            double cueStart = Math.Max(0d, cue.a() - padding);
+            double cueStart = Math.Max(0d, cue.Start - padding);
             if (cueStart > end)
             {
                 AppendRange();
                 start = cueStart;
             }
 
-            end = cue.B() + padding;
+            end = cue.End + padding;
         }
 
         AppendRange();

@@ -1000,7 +1000,7 @@ public sealed partial class MainPage : Page
                 ? gpuError != null
                     ? gpuError.Split('\n', 2)[0].Trim()
                     : gpuDevices.Count == 0
-                        ? $"未检测到 {SelectedBackend} 可用显卡。请选择另一个后端。"
+                        ? $"未检测到 {SelectedBackend.ToBackendName()} 可用显卡。请选择另一个后端。"
                         : batch
                             ? "按每条视频的分辨率和所选显卡自动分段，处理完后合成。"
                             : source?.IsHdr == true

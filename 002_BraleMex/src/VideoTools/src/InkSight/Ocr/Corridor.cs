@@ -34,7 +34,7 @@ namespace Activation
                 for (var index = 0; index < regions.Count; index++)
                 {
                     cancelToken.ThrowIfCancellationRequested();
-                    VideoProcessor.FillPix(pix, data, buffer, regions[index].Pixels, ImageWidth, area.Y * ImageWidth + area.X, serial);
+                    VideoProcessor.LoadPixels(pix, data, buffer, regions[index].Pixels, ImageWidth, area.Y * ImageWidth + area.X, serial);
                     using var scaled = pix.Scale(scale, scale);
                     using var page = engine.Process(scaled, mode);
                     using var iterator = page.GetIterator();
