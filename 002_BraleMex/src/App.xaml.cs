@@ -41,7 +41,7 @@ public partial class App : Application
         _window.Closed += (_, _) =>
         {
             _lifetime.Cancel();
-            if (_window.Content is MainPage page) page.CancelWork();
+            if (_window.Content is MainPage page) page.Shutdown();
         };
         appWindow.Closing += async (_, closingArgs) =>
         {
@@ -51,12 +51,12 @@ public partial class App : Application
                 _closeAfterDownload = true;
                 download.Cancel();
             }
-            else if (_window.Content is MainPage page && page.HasProtectedWork())
+            else if (_window.Content is MainPage page && page.IsProcessing)
             {
                 closingArgs.Cancel = true;
                 if (_closing) return;
                 _closing = true;
-                await page.StopForClosingAsync();
+                await page.WaitForProcessingAsync();
                 _window.Close();
             }
         };
@@ -67,7 +67,7 @@ public partial class App : Application
             var coordinator = new ActivationClient();
             var state = await coordinator.EnsureActivatedAsync(_lifetime.Token);
             _lifetime.Token.ThrowIfCancellationRequested();
-            if (state.GetStatus() == ActivationStatus.Activated) OpenWorkspace(coordinator); else OpenActivation(coordinator, state.Message());
+            if (state.Status == ActivationStatus.Activated) OpenWorkspace(coordinator); else OpenActivation(coordinator, state.Message);
             _ = CheckUpdatesAsync(false);
         }
         catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
@@ -83,7 +83,7 @@ public partial class App : Application
 
     private void OpenActivation(ActivationClient activation, string message)
     {
-        if (_window.Content is MainPage page) page.CancelWork();
+        if (_window.Content is MainPage page) page.Shutdown();
         _window.Content = new ActivationPage(activation, message, () => OpenWorkspace(activation), () => _ = CheckUpdatesAsync(true), _lifetime.Token);
     }
 
@@ -100,7 +100,7 @@ public partial class App : Application
                 if (interactive) await ShowMessageAsync("已是最新版本", $"当前版本 {UpdateService.GetCurrentVersion().ToString(3)}");
                 return;
             }
-            while ((_window.Content is MainPage page ? page.IsWorkspaceBusy() : _window.Content is ActivationPage activation && activation.IsBusy()) || _window.Content.XamlRoot is null)
+            while ((_window.Content is MainPage page ? page.IsBusy : _window.Content is ActivationPage activation && activation.IsBusy) || _window.Content.XamlRoot is null)
             {
                 await Task.Delay(TimeSpan.FromMilliseconds(300), cancellationToken);
             }
@@ -120,12 +120,12 @@ public partial class App : Application
 
     private async Task ShowUpdateAsync(XamlRoot root, ReleaseInfo release, CancellationToken cancellationToken)
     {
-        var message = new TextBlock { Text = $"当前版本 {UpdateService.GetCurrentVersion().ToString(3)} · 下载约 {release.GetDownloadSize() / 1_000_000d:0} MB", TextWrapping = TextWrapping.Wrap, Foreground = (Microsoft.UI.Xaml.Media.Brush)Resources["MutedBrush"] };
+        var message = new TextBlock { Text = $"当前版本 {UpdateService.GetCurrentVersion().ToString(3)} · 下载约 {release.Size / 1_000_000d:0} MB", TextWrapping = TextWrapping.Wrap, Foreground = (Microsoft.UI.Xaml.Media.Brush)Resources["MutedBrush"] };
         var status = new TextBlock { Text = "更新会在此窗口下载，校验通过后软件将自动重启。", TextWrapping = TextWrapping.Wrap };
         AutomationProperties.SetLiveSetting(status, Microsoft.UI.Xaml.Automation.Peers.AutomationLiveSetting.Polite);
         var progress = new ProgressBar { Minimum = 0, Maximum = 100, Visibility = Visibility.Collapsed };
         AutomationProperties.SetName(progress, "更新下载进度");
-        var dialog = new ContentDialog { XamlRoot = root, Title = $"发现新版本 {release.GetVersion()}", Content = new StackPanel { Spacing = 12, Children = { message, status, progress } }, DefaultButton = ContentDialogButton.Primary, PrimaryButtonText = "下载并更新", CloseButtonText = "稍后" };
+        var dialog = new ContentDialog { XamlRoot = root, Title = $"发现新版本 {release.Version}", Content = new StackPanel { Spacing = 12, Children = { message, status, progress } }, DefaultButton = ContentDialogButton.Primary, PrimaryButtonText = "下载并更新", CloseButtonText = "稍后" };
         dialog.SecondaryButtonClick += (_, closingArgs) => { closingArgs.Cancel = true; status.Text = "正在取消下载…"; dialog.IsSecondaryButtonEnabled = false; _updateDownload?.Cancel(); };
         dialog.Closing += (_, closingArgs) => { if (_updateDownload is null) return; closingArgs.Cancel = true; status.Text = "正在取消下载…"; dialog.IsSecondaryButtonEnabled = false; _updateDownload?.Cancel(); };
         dialog.PrimaryButtonClick += async (_, closingArgs) =>

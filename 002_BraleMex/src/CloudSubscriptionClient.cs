@@ -60,7 +60,7 @@ internal sealed class ActivationClient
     public async Task<CloudLicense> ActivateAsync(string code, CancellationToken cancellationToken)
     {
         var (result, token) = await PostAsync("api/activate", null, code.Trim().ToUpperInvariant(), cancellationToken);
-        if (result.GetStatus() == ActivationStatus.Activated && token is not null)
+        if (result.Status == ActivationStatus.Activated && token is not null)
         {
             var protectedBuffer = await new DataProtectionProvider("LOCAL=user").ProtectAsync(CryptographicBuffer.ConvertStringToBinary(token, BinaryStringEncoding.Utf8));
             CryptographicBuffer.CopyToByteArray(protectedBuffer, out var bytes);

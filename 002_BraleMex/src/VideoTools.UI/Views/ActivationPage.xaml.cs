@@ -38,9 +38,8 @@ internal sealed class ActivationPage : Page
             ShowMessage(forceRefresh ? "正在保存付费授权并校验签名..." : "正在激活并校验签名...", false);
             try
             {
-                if (forceRefresh) await service.EnsureActivatedAsync(ct);
-                else await service.ActivateAsync(keyInput.Text, ct);
-                onSuccess();
+                var license = forceRefresh ? await service.EnsureActivatedAsync(ct) : await service.ActivateAsync(keyInput.Text, ct);
+                if (license.Status == ActivationStatus.Activated) onSuccess(); else ShowMessage(license.Message, true);
             }
             catch (Exception ex) { ShowMessage(ex.Message, true); }
             finally { IsBusy = false; }

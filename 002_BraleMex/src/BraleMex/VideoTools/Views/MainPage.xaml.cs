@@ -530,6 +530,151 @@ public sealed partial class MainPage : Page
         }
     }
 
+    private async void OnProcessQueueClick(object sender, RoutedEventArgs e)
+    {
+        if (IsLoading || isPicking || videos.Count == 0)
+        {
+            return;
+        }
+
+        CloudLicense license;
+        isStarting = true;
+        UpdateUi();
+        try
+        {
+            license = await ViewModel.EnsureActivatedAsync(lifetime.Token);
+        }
+        catch (OperationCanceledException) when (lifetime.IsCancellationRequested)
+        {
+            return;
+        }
+        catch (Exception exception) when (!lifetime.IsCancellationRequested)
+        {
+            SetStatus("无法验证授权", exception.Message, true);
+            return;
+        }
+        finally
+        {
+            isStarting = false;
+            if (!lifetime.IsCancellationRequested)
+            {
+                UpdateUi();
+            }
+        }
+
+        if (lifetime.IsCancellationRequested)
+        {
+            return;
+        }
+
+        if (license.Status != ActivationStatus.Activated)
+        {
+            StatusAction?.Invoke(license.Message);
+            return;
+        }
+
+        VideoSource? source = currentSource;
+        bool colorEnhance = ColorEnhanceCheckBox.IsChecked == true;
+        ProcessOptions options = new()
+        {
+            OutputFolder = outputFolder ?? "",
+            SubtitleMode = SubtitleMode,
+            SubtitleTrack = SubtitleTrackComboBox.SelectedItem as TrackInfo,
+            Region = region,
+            OcrLanguage = (string)((ComboBoxItem)OcrLanguageComboBox.SelectedItem).Tag,
+            OcrOnly = OcrOnlyCheckBox.IsChecked == true,
+            OcrFramesPerSecond = SampleRateComboBox.SelectedIndex switch { 0 => 2, 2 => 8, _ => 4 },
+            RepairWholeVideo = RemovalModeComboBox.SelectedIndex == 1,
+            Enhance = EnhanceToggle.IsOn,
+            EnhanceMode = EnhanceModeComboBox.SelectedIndex == 1 ? ResultKind.Started : ResultKind.Stopped,
+            Denoise = colorEnhance,
+            Sharpening = colorEnhance ? 2 : 1,
+            OutputSize = OutputSize(source),
+            Gpu = GpuComboBox.SelectedItem as GpuDevice,
+            Threads = ThreadCount,
+            Backend = SelectedBackend,
+            AudioFormat = AudioFormatComboBox.SelectedIndex switch { 1 => UpdateStage.Idle, 2 => UpdateStage.Paused, _ => UpdateStage.Working },
+            AudioTrack = IsBatch ? null : AudioTrackComboBox.SelectedItem as TrackInfo,
+        };
+        bool separateAudio = AudioToggle.IsOn && (IsBatch || source?.AudioTracks.Count > 0);
+        QueuedVideo[] queued = GetVideosToProcess();
+        string[] paths = queued.Select(video => video.Path).ToArray();
+        foreach (QueuedVideo video in queued)
+        {
+            video.SetStatus("等待处理", null);
+        }
+
+        using CancellationTokenSource cancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+        CancellationToken token = cancellation.Token;
+        Progress<ProgressReport> progress = new(report =>
+        {
+            QueuedVideo video = queued[report.FileIndex];
+            if (report.Result is { } result)
+            {
+                ApplyResult(video, result);
+                ProcessingProgress.Value = (report.FileIndex + 1) * 100d / queued.Length;
+            }
+            else if (report.Update is { } update && !token.IsCancellationRequested)
+            {
+                video.SetStatus(update.Percent is double percent ? $"{update.Title} · {percent:0}%" : update.Title, null);
+                SetStatus(update.Title, update.Detail ?? video.Name);
+                ProcessingProgress.Value = (report.FileIndex + (update.Percent ?? 0) / 100) * 100 / queued.Length;
+            }
+        });
+        processingCancellation = cancellation;
+        ProcessingProgress.Value = 0;
+        CancelButton.IsEnabled = true;
+        UpdateUi();
+        IReadOnlyList<ProcessingResult> results = Array.Empty<ProcessingResult>();
+        string? failure = null;
+        try
+        {
+            processingTask = Task.Run(() => processor.ProcessBatchAsync(paths, options, separateAudio, progress, token));
+            results = await processingTask;
+        }
+        catch (Exception exception)
+        {
+            failure = exception.Message;
+        }
+        finally
+        {
+            if (processingCancellation == cancellation)
+            {
+                processingCancellation = null;
+            }
+        }
+
+        if (lifetime.IsCancellationRequested)
+        {
+            return;
+        }
+
+        for (int index = 0; index < queued.Length; index++)
+        {
+            ApplyResult(queued[index], index < results.Count
+                ? results[index]
+                : new ProcessingResult(token.IsCancellationRequested ? PlaybackMode.Min : PlaybackMode.Max, null, failure));
+        }
+
+        int Count(PlaybackMode status) => queued.Count(video => video.Result?.Status == status);
+        int failed = Count(PlaybackMode.Max);
+        int cancelled = Count(PlaybackMode.Min);
+        string summary = $"完成 {Count(PlaybackMode.Default)} 条 · 跳过 {Count(PlaybackMode.Custom)} 条 · 失败 {failed} 条 · 取消 {cancelled} 条";
+        if (failed > 0)
+        {
+            IEnumerable<string> details = queued
+                .Where(video => video.Result?.Status == PlaybackMode.Max)
+                .Select(video => $"{video.Name}：{video.Result?.Message}");
+            SetStatus(failed == queued.Length ? "处理失败" : "部分视频处理失败", summary + "\n" + string.Join("\n", details), true);
+        }
+        else
+        {
+            SetStatus(cancelled > 0 ? "处理已取消" : "处理完成", summary);
+        }
+
+        UpdateUi();
+    }
+
     private QueuedVideo[] GetVideosToProcess()
     {
         QueuedVideo[] pending = videos
@@ -1033,12 +1178,22 @@ public sealed partial class MainPage : Page
 
     private string DescribeSegments(VideoSource source)
     {
-        int scale = int.Parse((string)((ComboBoxItem)ScaleComboBox.SelectedItem).Tag, CultureInfo.InvariantCulture);
-        SegmentPlan plan = SegmentPlan.Create(source, scale, SelectedGpu, ThreadCount, SelectedBackend);
+        SegmentPlan plan = SegmentPlan.Create(source, OutputSize(source), SelectedGpu, ThreadCount, SelectedBackend);
         string threads = ThreadCount > plan.ThreadCount
             ? $"当前显卡的 Vulkan 队列最多支持 {plan.ThreadCount} 个处理线程"
             : $"{plan.ThreadCount} 个处理线程";
         return $"每段约 {plan.SegmentSeconds} 秒 · {threads} · 完成后自动合成。";
+    }
+
+    private int OutputSize(VideoSource? source)
+    {
+        if (EnhanceModeComboBox.SelectedIndex != 1)
+        {
+            return ResolutionComboBox.SelectedIndex switch { 1 => 1080, 2 => 2160, _ => 0 };
+        }
+
+        int scale = int.Parse((string)((ComboBoxItem)ScaleComboBox.SelectedItem).Tag, CultureInfo.InvariantCulture);
+        return scale == 4 || source == null ? 0 : scale * Math.Min(source.Width, source.Height);
     }
 
     private void UpdateOutputFolderText()
