@@ -64,10 +64,12 @@ internal sealed record SegmentPlan(int SegmentSeconds, int ThreadCount, int Tile
             threadCount = Math.Min(threadCount, device.QueueCount);
         }
 
-        int[] tileSizes = backend == LicenseTier.Off ? [192, 128, 64, 32] : [128, 96, 64, 32];
         int tileIndex = memory >= 8 * gibibyte ? 0 : memory >= 4 * gibibyte || memory == 0 ? 1 : memory >= 2 * gibibyte ? 2 : 3;
-        return new SegmentPlan(segmentSeconds, Math.Clamp(threadCount, 1, 16), tileSizes[tileIndex]);
+        return new SegmentPlan(segmentSeconds, Math.Clamp(threadCount, 1, 16), TileSizes(backend)[tileIndex]);
     }
+
+    /// <summary>The backend's tile sizes, largest first; the upscaler steps down them when a batch fails.</summary>
+    public static int[] TileSizes(LicenseTier backend) => backend == LicenseTier.Off ? [192, 128, 64, 32] : [128, 96, 64, 32];
 }
 
 internal static class GpuBackend

@@ -449,7 +449,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
         }
 
         SegmentPlan plan = SegmentPlan.Create(source, options.OutputSize, device, options.Threads, options.Backend);
-        int[] tileSizes = options.Backend == LicenseTier.Off ? new[] { 192, 128, 64, 32 } : new[] { 128, 96, 64, 32 };
+        int[] tileSizes = SegmentPlan.TileSizes(options.Backend);
         int tileIndex = Array.IndexOf(tileSizes, plan.TileSize);
         int threads = plan.ThreadCount;
         string workFolder = Path.Combine(Path.GetTempPath(), $"VideoTools-gpu-{Guid.NewGuid():N}");
