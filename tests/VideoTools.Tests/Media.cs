@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Activation;
 
 namespace VideoTools.Tests;
@@ -50,18 +49,8 @@ public sealed class Media : IDisposable
 
     private static byte[] Run(string program, params string[] arguments)
     {
-        ProcessStartInfo startInfo = new(Path.Combine(Tools.Folder, "ffmpeg", program + ".exe")) { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (string argument in arguments)
-        {
-            startInfo.ArgumentList.Add(argument);
-        }
-
-        using Process process = Process.Start(startInfo)!;
-        Task<string> error = process.StandardError.ReadToEndAsync();
-        using MemoryStream output = new();
-        process.StandardOutput.BaseStream.CopyTo(output);
-        process.WaitForExit();
-        return process.ExitCode == 0 ? output.ToArray() : throw new InvalidOperationException(program + " failed: " + error.Result);
+        (int exitCode, byte[] output, string error) = Tools.Run(Path.Combine("ffmpeg", program + ".exe"), arguments);
+        return exitCode == 0 ? output : throw new InvalidOperationException(program + " failed: " + error);
     }
 
     public void Dispose() => Directory.Delete(Folder, true);

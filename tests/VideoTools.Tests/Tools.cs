@@ -7,7 +7,7 @@ internal static class Tools
 {
     public static readonly string Folder = Path.Combine(FindRoot(), "tools");
 
-    public static (int ExitCode, string Output, string Error) Run(string program, params string[] arguments)
+    public static (int ExitCode, byte[] Output, string Error) Run(string program, params string[] arguments)
     {
         ProcessStartInfo startInfo = new(Path.Combine(Folder, program)) { WorkingDirectory = Folder, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (string argument in arguments)
@@ -17,9 +17,10 @@ internal static class Tools
 
         using Process process = Process.Start(startInfo)!;
         Task<string> error = process.StandardError.ReadToEndAsync();
-        string output = process.StandardOutput.ReadToEnd();
+        using MemoryStream output = new();
+        process.StandardOutput.BaseStream.CopyTo(output);
         process.WaitForExit();
-        return (process.ExitCode, output, error.Result);
+        return (process.ExitCode, output.ToArray(), error.Result);
     }
 
     private static string FindRoot()
