@@ -27,9 +27,27 @@ fi
 mkdir -p "$tools/ffmpeg"
 ffroot=$tools/ffmpeg/root
 if [[ ! -x $ffroot/usr/bin/ffmpeg ]]; then
+  # The Debian mirror that apt already uses: the first URI of the system's entry for its own release (deb822 or one-line form).
+  codename=$(. /etc/os-release && echo "$VERSION_CODENAME")
+  sources=()
+  for file in /etc/apt/sources.list /etc/apt/sources.list.d/*.list /etc/apt/sources.list.d/*.sources; do [[ -f $file ]] && sources+=("$file"); done
+  mirror=$(awk -v suite="$codename" '
+    function check() {
+      if (!found && enabled != "no" && (" " types " ") ~ / deb / && (" " suites " ") ~ (" " suite " ")) { split(uris, uri, " "); print uri[1]; found = 1 }
+      types = uris = suites = enabled = ""
+    }
+    FNR == 1 { check() }
+    /^[ \t]*#/ { next }
+    { sub(/#.*/, "") }
+    /^[ \t]*$/ { check(); next }
+    /^deb[ \t]/ { sub(/\[[^]]*\]/, ""); if (!found && $3 == suite) { print $2; found = 1 } next }
+    /^[A-Za-z-]+:/ { key = tolower($1); value = $0; sub(/^[^:]*:[ \t]*/, "", value)
+      if (key == "types:") types = value; else if (key == "uris:") uris = value; else if (key == "suites:") suites = value; else if (key == "enabled:") enabled = tolower(value) }
+    END { check() }' "${sources[@]}" /dev/null)
+  [[ -n $mirror ]] || { echo "no Debian entry for $codename in the apt sources" >&2; exit 1; }
   apt=$(mktemp -d)
   mkdir -p "$apt/lists/partial" "$apt/debs/partial" "$ffroot"
-  printf 'Types: deb\nURIs: http://deb.debian.org/debian\nSuites: forky\nComponents: main\nSigned-By: /usr/share/keyrings/debian-archive-keyring.gpg\n' >"$apt/forky.sources"
+  printf 'Types: deb\nURIs: %s\nSuites: forky\nComponents: main\nSigned-By: /usr/share/keyrings/debian-archive-keyring.gpg\n' "$mirror" >"$apt/forky.sources"
   touch "$apt/status"
   options=(-o Dir::Etc::sourcelist="$apt/forky.sources" -o Dir::Etc::sourceparts=/nonexistent -o Dir::State="$apt" -o Dir::State::Lists="$apt/lists"
     -o Dir::State::status="$apt/status" -o Dir::Cache="$apt" -o Dir::Cache::archives="$apt/debs" -o APT::Install-Recommends=false -o Debug::NoLocking=1 -o APT::Sandbox::User=root)
