@@ -6,11 +6,23 @@ using ActivationMarkup;
 
 namespace VideoTools.Tests;
 
-public class UpdateServiceTests
+public class UpdateServiceTests : IDisposable
 {
     private const string Payload = "{\"version\":\"9.9.9\",\"path\":\"/download/9.9.9/VideoTools.exe\",\"sha256\":\"0000000000000000000000000000000000000000000000000000000000000000\",\"size\":1}";
 
     private static readonly string UpdatesDirectory = Path.Combine(CloudService.DataDirectory, "updates");
+
+    // The staging tests write into the program's own data folder: whatever of it they created goes again afterwards.
+    private readonly string? createdFolder = !Directory.Exists(CloudService.DataDirectory) ? CloudService.DataDirectory
+        : !Directory.Exists(UpdatesDirectory) ? UpdatesDirectory : null;
+
+    public void Dispose()
+    {
+        if (createdFolder != null && Directory.Exists(createdFolder))
+        {
+            Directory.Delete(createdFolder, true);
+        }
+    }
 
     [Fact]
     public void ParseManifestRefusesASignatureThatDoesNotVerify()
