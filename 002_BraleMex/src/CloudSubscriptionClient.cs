@@ -87,7 +87,7 @@ internal sealed class ActivationClient
     private async Task<(CloudLicense, string?)> PostAsync(string path, string? token, string? code, CancellationToken cancellationToken)
     {
         using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        timeoutSource.CancelAfter(CloudService.Http.Timeout);
+        timeoutSource.CancelAfter(TimeSpan.FromSeconds(12));
         using HttpRequestMessage request = new(HttpMethod.Post, new Uri(CloudService.BaseUri, path));
         request.Version = HttpVersion.Version30;
         request.VersionPolicy = HttpVersionPolicy.RequestVersionExact;
