@@ -78,7 +78,7 @@ ln -sfn "$root/stubs/realesrgan-ncnn-vulkan" "$tools/realesrgan/realesrgan-ncnn-
 touch "$tools/realesrgan/models/realesrgan-x4plus.param" "$tools/realesrgan/models/realesrgan-x4plus.bin"
 
 # GpuWorker (on Linux the apphost has no extension).
-dotnet publish "$root/001_GpuWorker/src/GpuWorker/GpuWorker.csproj" -c Release -o "$tools/ort/worker" --nologo -v quiet
+dotnet publish "$root/src/GpuWorker/GpuWorker.csproj" -c Release -o "$tools/ort/worker" --nologo -v quiet
 ln -sfn VideoTools.GpuWorker "$tools/ort/worker/VideoTools.GpuWorker.exe"
 
 # ONNX Runtime's native library for this architecture, from its NuGet package (restored by a throwaway project).
