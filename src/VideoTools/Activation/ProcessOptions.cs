@@ -1,5 +1,3 @@
-using System.Collections.ObjectModel;
-
 namespace Activation;
 
 /// <summary>What to do with each file of a batch.</summary>
@@ -57,7 +55,3 @@ internal sealed record ProcessingResult(PlaybackMode Status, ResultFile? Output,
 internal sealed record ProgressUpdate(string Title, double? Percent, string? Detail);
 
 internal sealed record ProgressReport(int FileIndex, ProgressUpdate? Update, ProcessingResult? Result);
-
-internal sealed class ReadOnlyArrayWrapper<T>(T[] items) : ReadOnlyCollection<T>(items);
-
-internal sealed class ReadOnlyListWrapper<T>(List<T> items) : ReadOnlyCollection<T>(items);

@@ -132,7 +132,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
 
     public async Task<VideoSource> ProbeAsync(string path, CancellationToken cancellationToken)
     {
-        string json = await RunProcessAsync(FfprobePath, new ReadOnlyArrayWrapper<string>([
+        string json = await RunProcessAsync(FfprobePath, [
             "-v",
             "error",
             "-protocol_whitelist",
@@ -142,13 +142,13 @@ internal sealed partial class VideoProcessor(string appDirectory)
             "-of",
             "json",
             path
-        ]), stream => new StreamReader(stream, Encoding.UTF8).ReadToEndAsync(cancellationToken), cancellationToken, null, null, null);
+        ], stream => new StreamReader(stream, Encoding.UTF8).ReadToEndAsync(cancellationToken), cancellationToken, null, null, null);
         return VideoSource.Parse(path, json);
     }
 
     public Task<byte[]> ExtractFrameAsync(VideoSource source, double seconds, CancellationToken cancellationToken)
     {
-        return RunProcessAsync(FfmpegPath, new ReadOnlyArrayWrapper<string>([
+        return RunProcessAsync(FfmpegPath, [
             "-hide_banner",
             "-v",
             "error",
@@ -170,7 +170,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
             "-f",
             "image2pipe",
             "pipe:1"
-        ]), async stream =>
+        ], async stream =>
         {
             using MemoryStream memory = new();
             await stream.CopyToAsync(memory, cancellationToken);
@@ -200,7 +200,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
             }
 
             byte[] pixels = new byte[width * height];
-            bool read = await RunProcessAsync(FfmpegPath, new ReadOnlyArrayWrapper<string>([
+            bool read = await RunProcessAsync(FfmpegPath, [
                 "-hide_banner",
                 "-v",
                 "error",
@@ -224,7 +224,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
                 "-f",
                 "rawvideo",
                 "pipe:1"
-            ]), stream => ReadFrameAsync(stream, pixels, cancellationToken), cancellationToken, null, null, null);
+            ], stream => ReadFrameAsync(stream, pixels, cancellationToken), cancellationToken, null, null, null);
             if (read)
             {
                 samples.Add(new FrameSample(seconds, pixels));
@@ -254,7 +254,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
         {
             string subtitleFile = subtitleTrack.IsText ? "字幕.srt" : "字幕.mks";
             outputFiles.Add(subtitleFile);
-            steps.Add(("正在提取字幕轨", report => RunFfmpegAsync(new ReadOnlyArrayWrapper<string>([
+            steps.Add(("正在提取字幕轨", report => RunFfmpegAsync([
                 "-i",
                 source.Path,
                 "-map",
@@ -264,7 +264,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
                 "-f",
                 subtitleTrack.IsText ? "srt" : "matroska",
                 Path.Combine(workFolder, subtitleFile)
-            ]), source.Duration, value => report(value), cancellationToken)));
+            ], source.Duration, value => report(value), cancellationToken)));
         }
         else if (options.SubtitleMode == InstallStage.Ready)
         {
@@ -349,7 +349,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
                 List<string> arguments = ["-i", source.Path, "-map", $"0:{audioTrack.Index}", "-c:a", codec];
                 arguments.AddRange(extraArguments);
                 arguments.Add(Path.Combine(workFolder, audioFile));
-                return RunFfmpegAsync(new ReadOnlyListWrapper<string>(arguments), source.Duration, value => report(value), cancellationToken);
+                return RunFfmpegAsync(arguments, source.Duration, value => report(value), cancellationToken);
             }));
         }
 
@@ -712,7 +712,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
                         };
                         if (gpuId.HasValue)
                         {
-                            arguments.AddRange(new ReadOnlyArrayWrapper<string>(["-g", gpuId.GetValueOrDefault().ToString(CultureInfo.InvariantCulture)]));
+                            arguments.AddRange(["-g", gpuId.Value.ToString(CultureInfo.InvariantCulture)]);
                         }
 
                         await RunProcessAsync(vulkanExe, arguments, drain, stallTimeout.Token, null, workFolder, OnErrorLine);
@@ -782,7 +782,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
 
         List<string> workerArguments = [backend == LicenseTier.Pro ? "directml" : "cuda", providerFolder, model];
         workerArguments.AddRange(arguments);
-        return RunProcessAsync(worker, new ReadOnlyListWrapper<string>(workerArguments), readOutput, cancellationToken, null, providerFolder, onErrorLine);
+        return RunProcessAsync(worker, workerArguments, readOutput, cancellationToken, null, providerFolder, onErrorLine);
     }
 
     private async Task<IReadOnlyList<SubtitleCue>> RecognizeSubtitlesAsync(VideoSource source, RegionRect region, string language, int fps, Action<double?> progress, CancellationToken cancellationToken)
@@ -803,7 +803,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
         int[] words = new int[data.WordsPerLine * height];
         SrtWriter writer = new(1d / fps);
         string filter = $"fps=fps={fps}:start_time=0,crop=w={region.Width}:h={region.Height}:x={region.X}:y={region.Y}:exact=1,scale={width}:{height}:flags=lanczos:out_range=full,format=gray";
-        await RunProcessAsync(FfmpegPath, new ReadOnlyArrayWrapper<string>([
+        await RunProcessAsync(FfmpegPath, [
             "-hide_banner",
             "-loglevel",
             "error",
@@ -823,7 +823,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
             "-f",
             "rawvideo",
             "pipe:1"
-        ]), async stream =>
+        ], async stream =>
         {
             byte[] previous = new byte[width * height];
             OcrResult current = OcrResult.Empty;
@@ -1005,7 +1005,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
             try
             {
                 string vulkanExe = Path.Combine(appDirectory, "realesrgan", "realesrgan-ncnn-vulkan.exe");
-                await RunProcessAsync(vulkanExe, new ReadOnlyArrayWrapper<string>(["-i", "input", "-o", "output", "-g", int.MaxValue.ToString(CultureInfo.InvariantCulture)]), async stream =>
+                await RunProcessAsync(vulkanExe, ["-i", "input", "-o", "output", "-g", int.MaxValue.ToString(CultureInfo.InvariantCulture)], async stream =>
                 {
                     await stream.CopyToAsync(Stream.Null, probeTimeout.Token);
                     return true;
@@ -1085,10 +1085,9 @@ internal sealed partial class VideoProcessor(string appDirectory)
 
     private Task RunFfmpegAsync(IReadOnlyList<string> arguments, double duration, Action<double?> progress, CancellationToken cancellationToken, Func<Stream, Task>? writeInput = null)
     {
-        string ffmpeg = FfmpegPath;
         List<string> allArguments = ["-hide_banner", "-loglevel", "error", "-nostdin", "-y", "-progress", "pipe:1", "-protocol_whitelist", ProtocolWhitelist];
         allArguments.AddRange(arguments);
-        return RunProcessAsync(ffmpeg, new ReadOnlyListWrapper<string>(allArguments), async stream =>
+        return RunProcessAsync(FfmpegPath, allArguments, async stream =>
         {
             using StreamReader reader = new(stream, Encoding.UTF8);
             while (await reader.ReadLineAsync(cancellationToken) is { } line)
@@ -1110,15 +1109,15 @@ internal sealed partial class VideoProcessor(string appDirectory)
         AddSubtitleMapping(arguments, dropSubtitles, 0);
         if (filterScript == null)
         {
-            arguments.AddRange(new ReadOnlyArrayWrapper<string>([
+            arguments.AddRange([
                 "-c:v",
                 "copy"
-            ]));
+            ]);
         }
         else
         {
             string pixelFormat = source.IsHdr ? "yuv420p10le" : "yuv420p";
-            arguments.AddRange(new ReadOnlyArrayWrapper<string>([
+            arguments.AddRange([
                 "-/filter:v",
                 filterScript,
                 "-c:v",
@@ -1129,7 +1128,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
                 "18",
                 "-pix_fmt",
                 pixelFormat
-            ]));
+            ]);
         }
 
         arguments.Add(outputPath);
@@ -1144,7 +1143,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
             return;
         }
 
-        arguments.AddRange(new ReadOnlyArrayWrapper<string>([
+        arguments.AddRange([
             "-map",
             $"{inputIndex}:s?",
             "-map",
@@ -1153,7 +1152,7 @@ internal sealed partial class VideoProcessor(string appDirectory)
             "copy",
             "-c:t",
             "copy"
-        ]));
+        ]);
     }
 
     private static string BuildScaleFilter(int minimumSize, int divisor = 1)
