@@ -9,32 +9,32 @@ namespace Activation
 {
     internal static class TextLineFinder
     {
-        public static SubtitleRegion? LocateText(TesseractEngine engine, IReadOnlyList<FrameSample> regions, int ImageWidth, int ImageHeight, CancellationToken cancelToken)
+        public static SubtitleRegion? LocateText(TesseractEngine engine, IReadOnlyList<FrameSample> samples, int ImageWidth, int ImageHeight, CancellationToken cancelToken)
         {
-            var alignments = regions.Select(frame => FindEdgeRow(frame.Pixels, ImageWidth, ImageHeight)).Where(row => row < ImageHeight - 6).Order().ToArray();
-            if (alignments.Length >= Math.Max(1, (regions.Count + 1) / 2))
+            var alignments = samples.Select(frame => FindEdgeRow(frame.Pixels, ImageWidth, ImageHeight)).Where(row => row < ImageHeight - 6).Order().ToArray();
+            if (alignments.Length >= Math.Max(1, (samples.Count + 1) / 2))
             {
                 var expectedAlignment = alignments[alignments.Length / 2];
-                var middle = new RegionRect(2, expectedAlignment, ImageWidth - 4, ImageHeight - expectedAlignment - 2);
-                var line = SelectBestLine(RecognizeLines(middle, PageSegMode.SingleBlock, serial: true), expectedAlignment);
+                var blackBar = new RegionRect(2, expectedAlignment, ImageWidth - 4, ImageHeight - expectedAlignment - 2);
+                var line = SelectBestLine(RecognizeLines(blackBar, PageSegMode.SingleBlock, invert: true), expectedAlignment);
                 if (line is not null) return line;
             }
-            var the = new RegionRect(2, ImageHeight / 2, ImageWidth - 4, ImageHeight - ImageHeight / 2 - 2);
-            var result = SelectBestLine(RecognizeLines(the, PageSegMode.SparseText, serial: false), the.Y);
-            result ??= SelectBestLine(RecognizeLines(the, PageSegMode.SparseText, serial: true), the.Y);
+            var lowerHalf = new RegionRect(2, ImageHeight / 2, ImageWidth - 4, ImageHeight - ImageHeight / 2 - 2);
+            var result = SelectBestLine(RecognizeLines(lowerHalf, PageSegMode.SparseText, invert: false), lowerHalf.Y);
+            result ??= SelectBestLine(RecognizeLines(lowerHalf, PageSegMode.SparseText, invert: true), lowerHalf.Y);
             return result;
 
-            List<TextLine> RecognizeLines(RegionRect area, PageSegMode mode, bool serial)
+            List<TextLine> RecognizeLines(RegionRect area, PageSegMode mode, bool invert)
             {
                 var lines = new List<TextLine>();
                 using var pix = Pix.Create(area.Width, area.Height, 8);
                 var data = pix.GetData();
                 var buffer = new int[data.WordsPerLine * pix.Height];
                 var scale = Math.Min(2f, 1800f / area.Width);
-                for (var index = 0; index < regions.Count; index++)
+                for (var index = 0; index < samples.Count; index++)
                 {
                     cancelToken.ThrowIfCancellationRequested();
-                    VideoProcessor.LoadPixels(pix, data, buffer, regions[index].Pixels, ImageWidth, area.Y * ImageWidth + area.X, serial);
+                    VideoProcessor.LoadPixels(pix, data, buffer, samples[index].Pixels, ImageWidth, area.Y * ImageWidth + area.X, invert);
                     using var scaled = pix.Scale(scale, scale);
                     using var page = engine.Process(scaled, mode);
                     using var iterator = page.GetIterator();
@@ -72,7 +72,7 @@ namespace Activation
                     var frameCount = group.Select(l => l.Frame).Distinct().Count();
                     var textCount = group.Select(l => l.Text).Distinct().Count();
                     var confidence = group.Average(l => l.Confidence);
-                    if (frameCount == 1 && confidence < (regions.Count > 3 ? 0.93 : 0.84)) continue;
+                    if (frameCount == 1 && confidence < (samples.Count > 3 ? 0.93 : 0.84)) continue;
                     var score = frameCount + Math.Min(textCount, 5) * 0.6 + confidence + (double)Middle(line.Bounds) / ImageHeight;
                     if (score > bestScore)
                     {
@@ -90,7 +90,7 @@ namespace Activation
                 var firstFrame = best.Min(l => l.Frame);
                 return new SubtitleRegion(
                     new CropRegion((double)left / ImageWidth, (double)top / ImageHeight, (double)(right - left) / ImageWidth, (double)(bottom - top) / ImageHeight),
-                    regions[firstFrame].Timestamp);
+                    samples[firstFrame].Timestamp);
             }
         }
 
