@@ -1166,12 +1166,12 @@ internal sealed partial class VideoProcessor(string appDirectory)
         if (removeSubtitles && options.SubtitleMode == InstallStage.Ready)
         {
             RegionRect region = options.Region.ToPixels(source);
-            if (options.RepairWholeVideo == default)
+            if (!options.RepairWholeVideo)
             {
                 filters.Add($"sendcmd=c='{BuildSendCommands(cues, options.OcrFramesPerSecond)}'");
             }
 
-            int enable = options.RepairWholeVideo != default ? 1 : 0;
+            int enable = options.RepairWholeVideo ? 1 : 0;
             filters.Add($"delogo@repair=x={region.X}:y={region.Y}:w={region.Width}:h={region.Height}:enable={enable}");
         }
 
